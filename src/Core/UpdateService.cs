@@ -31,6 +31,12 @@ namespace FSAutoUpdate.Core
             get { return AppDomain.CurrentDomain.BaseDirectory; }
         }
 
+        // Tệp của chính trình khởi chạy đang chạy
+        private static string LauncherPath
+        {
+            get { return Path.Combine(BaseDirectory, AppDomain.CurrentDomain.FriendlyName); }
+        }
+
         private static string GetLocalPath(FileUpdateInfo file)
         {
             return Path.Combine(BaseDirectory, file.Name);
@@ -176,7 +182,15 @@ namespace FSAutoUpdate.Core
                     continue;
                 }
 
-                if (!FileUtils.MoveWithReplace(tempPath, GetLocalPath(file)))
+                string localPath = GetLocalPath(file);
+                if (AppConfig.EnableSelfUpdate && File.Exists(localPath) &&
+                    string.Equals(Path.GetFullPath(localPath), LauncherPath, StringComparison.OrdinalIgnoreCase))
+                {
+                    // Windows không cho ghi đè tệp exe đang chạy nhưng cho đổi tên: dời nó sang .old, bản mới chạy ở lần mở sau
+                    FileUtils.MoveWithReplace(localPath, localPath + ".old");
+                }
+
+                if (!FileUtils.MoveWithReplace(tempPath, localPath))
                 {
                     allMoved = false;
                 }
@@ -190,12 +204,13 @@ namespace FSAutoUpdate.Core
         }
 
         /// <summary>
-        /// Xóa các tệp tạm còn sót lại từ lần chạy trước.
+        /// Xóa các tệp tạm và tệp trình khởi chạy cũ (.old) còn sót lại từ lần chạy trước.
         /// </summary>
         public void CleanUpTempFiles()
         {
             try
             {
+                File.Delete(LauncherPath + ".old");
                 string tempDir = Path.Combine(BaseDirectory, TempFolderName);
                 if (Directory.Exists(tempDir))
                 {

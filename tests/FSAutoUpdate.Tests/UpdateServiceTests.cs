@@ -18,6 +18,7 @@ namespace FSAutoUpdate.Tests
     public class UpdateServiceTests : IDisposable
     {
         private static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly string LauncherPath = Path.Combine(BaseDir, AppDomain.CurrentDomain.FriendlyName);
         private readonly string _serverDir = Path.Combine(Path.GetTempPath(), "fsautoupdate-" + Guid.NewGuid().ToString("N"));
         private readonly UpdateServer _server;
         private readonly UpdateService _service;
@@ -43,6 +44,7 @@ namespace FSAutoUpdate.Tests
             _server.Dispose();
             Directory.Delete(_serverDir, true);
             File.Delete(Path.Combine(BaseDir, AppConfig.UrlOverrideFile));
+            File.Delete(LauncherPath);
             DeleteGameFolder();
         }
 
@@ -121,6 +123,23 @@ namespace FSAutoUpdate.Tests
             CheckVersionResponse check = await _service.CheckVersionAsync("1");
 
             Assert.False(await _service.DownloadUpdatesAsync(check.CheckList, null, new CancellationToken(true)));
+        }
+
+        [Fact]
+        public async Task RunningLauncherIsMovedAsideAndReplaced()
+        {
+            WriteFile(_serverDir, AppDomain.CurrentDomain.FriendlyName, "trình khởi chạy mới");
+            WriteFile(BaseDir, AppDomain.CurrentDomain.FriendlyName, "trình khởi chạy cũ");
+            CheckVersionResponse check = await _service.CheckVersionAsync("1");
+            List<FileUpdateInfo> pending = _service.VerifyClientFiles(check.CheckList, (msg, percent) => { }, false);
+
+            Assert.True(await _service.DownloadUpdatesAsync(pending, null, CancellationToken.None));
+            Assert.True(_service.ApplyUpdates(pending, check.Version));
+            Assert.Equal("trình khởi chạy mới", File.ReadAllText(LauncherPath));
+            Assert.Equal("trình khởi chạy cũ", File.ReadAllText(LauncherPath + ".old"));
+
+            _service.CleanUpTempFiles();
+            Assert.False(File.Exists(LauncherPath + ".old"));
         }
 
         private static void WriteFile(string root, string name, string content)
