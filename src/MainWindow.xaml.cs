@@ -44,7 +44,7 @@ namespace FSAutoUpdate
                 }
                 _updateService.CleanUpTempFiles();
 
-                _currentVersion = FileUtils.ReadVersion("iupdate.cfg", "0");
+                _currentVersion = FileUtils.ReadVersion(AppConfig.VersionConfigFile, AppConfig.DefaultVersion);
                 lblVersion.Text = $"Phiên bản: v2.{_currentVersion}";
                 lblDownloadLink.Text = $"Máy chủ: {AppConfig.GetBaseUrl()}";
 
@@ -92,7 +92,7 @@ namespace FSAutoUpdate
             {
                 if (!string.IsNullOrEmpty(_targetVersion) && _currentVersion != _targetVersion)
                 {
-                    FileUtils.WriteVersion("iupdate.cfg", _targetVersion);
+                    FileUtils.WriteVersion(AppConfig.VersionConfigFile, _targetVersion);
                     _currentVersion = _targetVersion;
                     lblVersion.Text = $"Phiên bản: v2.{_currentVersion}";
                 }
@@ -126,7 +126,7 @@ namespace FSAutoUpdate
             {
                 if (!string.IsNullOrEmpty(_targetVersion) && _currentVersion != _targetVersion)
                 {
-                    FileUtils.WriteVersion("iupdate.cfg", _targetVersion);
+                    FileUtils.WriteVersion(AppConfig.VersionConfigFile, _targetVersion);
                     _currentVersion = _targetVersion;
                     lblVersion.Text = $"Phiên bản: v2.{_currentVersion}";
                 }
